@@ -37,10 +37,9 @@ namespace UnityEngine
 
     public static class Time
     {
-        public static float realtimeSinceStartup
-        {
-            get { return (float)(DateTime.Now - Process.GetCurrentProcess().StartTime).TotalSeconds; }
-        }
+        static readonly DateTime started = Process.GetCurrentProcess().StartTime;
+
+        public static float realtimeSinceStartup { get { return (float)(DateTime.Now - started).TotalSeconds; } }
 
         public static int frameCount { get; set; }
     }
@@ -53,12 +52,9 @@ namespace UnityEngine
 
         public static int PropertyToID(string name)
         {
-            lock (ids)
-            {
-                int id;
-                if (!ids.TryGetValue(name, out id)) ids[name] = id = ids.Count + 1;
-                return id;
-            }
+            int id;
+            if (!ids.TryGetValue(name, out id)) ids[name] = id = ids.Count + 1;
+            return id;
         }
 
         public static void SetGlobalVector(int nameID, Vector4 value) { vectors[nameID] = value; }
