@@ -207,7 +207,7 @@ public sealed class TrueThroughSharedBridge : BaseUnityPlugin
         Shader.SetGlobalVector(HeadRotId, new Vector4(frame[3], frame[4], frame[5], frame[6]));
         // Floats hold whole numbers exactly only up to 2^24, so the tick is split into high and
         // low 16 bits. For example, tick 70000 becomes (1, 4464).
-        Shader.SetGlobalVector(TickId, new Vector4((float)(tick >> 16), (float)(tick & 0xFFFF), 0, 0));
+        Shader.SetGlobalVector(TickId, new Vector4(tick >> 16, tick & 0xFFFF, 0, 0));
         // x = 1 marks the bridge as active. The sequence is masked to 24 bits for the same float
         // precision reason.
         Shader.SetGlobalVector(StateId, new Vector4(1, Time.frameCount, header[1] & 0xFFFFFF, header[3]));
