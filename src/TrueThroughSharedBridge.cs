@@ -32,7 +32,7 @@ public sealed class TrueThroughSharedBridge : BaseUnityPlugin
     /// quaternion (4). Then come the left hand's age and its 26 joints of 5 floats each (a valid
     /// flag plus four values), then the right hand's age and joints.
     /// </summary>
-    const int FrameFloats = 7 + 2 + 5 * 26 + 5 * 26;
+    const int FrameFloats = 7 + 2 + 5 * JointCount + 5 * JointCount;
     const int JointCount = 26;
     const int MaxLights = 8;
     /// <summary>
