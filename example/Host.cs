@@ -48,7 +48,7 @@ public static class Host
     /// <summary>Creates the plugin as the loader does and sends it Awake.</summary>
     public static TrueThroughSharedBridge Load()
     {
-        TrueThroughSharedBridge plugin = (TrueThroughSharedBridge)Activator.CreateInstance(typeof(TrueThroughSharedBridge));
+        TrueThroughSharedBridge plugin = new TrueThroughSharedBridge();
         Send(plugin, "Awake");
         return plugin;
     }
